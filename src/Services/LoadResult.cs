@@ -7,4 +7,4 @@ namespace RenameFine.App.Services;
 ///
 /// 読み込んだ項目とフォルダの場所、上限で打ち切ったかどうかを持つ。
 /// </summary>
-public sealed record LoadResult(IReadOnlyList<RenameItem> Items, string FolderPath, bool Truncated);
+public sealed record LoadResult(IReadOnlyList<RenameItem> Items, string? FolderPath, bool Truncated);

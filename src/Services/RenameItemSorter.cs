@@ -86,6 +86,6 @@ public static class RenameItemSorter
 
     private static string ExtensionOf(RenameItem item)
     {
-        return NameParts.Split(item.SourceName, item.IsDirectory).extension;
+        return NameParts.Split(item.SourceName, item.IsDirectory).Extension;
     }
 }

@@ -170,7 +170,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     // ---- ウィンドウの位置と大きさ ----
 
-    public WindowPlacement WindowPlacement => _settings.Window;
+    public WindowPlacement? WindowPlacement => _settings.Window;
 
     public void SaveWindowPlacement(WindowPlacement placement)
     {

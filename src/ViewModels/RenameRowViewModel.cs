@@ -91,6 +91,7 @@ public sealed partial class RenameRowViewModel : ObservableObject
 		RenameItemStatus.Duplicate => "重複",
 		RenameItemStatus.InvalidCharacters => "使えない文字",
 		RenameItemStatus.TooLong => "長すぎ",
+		RenameItemStatus.Skipped => "変更なし",
 		_ => "設定エラー",
 	};
 

@@ -36,9 +36,9 @@ public static class StepFactory
 		// text was changed elsewhere.
 		return step switch
 		{
-			TemplateStep template => SequenceStepViewModel.TryWrap(template)
+			TemplateStep template => (StepViewModel?)SequenceStepViewModel.TryWrap(template)
 				?? new TemplateStepViewModel("新しい名前", template),
-			InsertTextStep insert => DateStepViewModel.TryWrap(insert) ?? new InsertTextStepViewModel("文字追加", insert),
+			InsertTextStep insert => (StepViewModel?)DateStepViewModel.TryWrap(insert) ?? new InsertTextStepViewModel("文字追加", insert),
 			DeleteTextStep delete => new DeleteTextStepViewModel(delete),
 			CaseStep @case => new CaseStepViewModel(@case),
 			WidthStep width => new WidthStepViewModel(width),
