@@ -1,3 +1,4 @@
+using System.IO;
 using RenameFine.Core;
 
 namespace RenameFine.App.Services;

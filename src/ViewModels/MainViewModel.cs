@@ -1212,7 +1212,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     private async Task ReadTakenTimesAsync(List<RenameItem> items, CancellationTokenSource reading)
     {
-        var progress = new Progress<int>(done =>
+        IProgress<int> progress = new Progress<int>(done =>
         {
             // Reports from a reading that was stopped or replaced are dropped.
             if (ReferenceEquals(_takenTimeReading, reading))
