@@ -162,6 +162,26 @@ public sealed class RenameEngineTests
         Assert.Equal([new("a", false), new("c", false)], NameDiff.Split("abc", "ac"));
     }
 
+    [Fact]
+    public void TakenTime_IsReadOnce_FromManyThreads_AndKeptByWithPath()
+    {
+        var reads = 0;
+        var item = new RenameItem("/f/a.jpg", false, Written, Written, 1, () =>
+        {
+            Interlocked.Increment(ref reads);
+            Thread.Sleep(20);
+            return null;
+        }, null);
+        Assert.False(item.IsTakenTimeKnown);
+
+        Parallel.For(0, 8, _ => Assert.Equal(Written, item.TakenOrLastWriteTime));
+
+        Assert.Equal(1, reads);
+        Assert.True(item.IsTakenTimeKnown);
+        Assert.True(item.WithPath("/f/b.jpg").IsTakenTimeKnown);
+        Assert.Equal(1, reads);
+    }
+
     [Theory]
     [InlineData("a.jpg", false, "a", ".jpg")]
     [InlineData("a.tar.gz", false, "a.tar", ".gz")]
