@@ -173,6 +173,7 @@ public sealed class RenameEngineTests
             return null;
         }, null);
         Assert.False(item.IsTakenTimeKnown);
+        Assert.True(Item("b.jpg").IsTakenTimeKnown);
 
         Parallel.For(0, 8, _ => Assert.Equal(Written, item.TakenOrLastWriteTime));
 

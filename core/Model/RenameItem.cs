@@ -6,7 +6,7 @@ namespace RenameFine.Core.Model;
 /// </summary>
 public sealed class RenameItem
 {
-    private readonly bool _hasReader;
+    /// <summary>読み取り役がなければ、作った時から値がある (IsValueCreated が真)。</summary>
     private readonly Lazy<DateTime?> _takenTime;
 
     public RenameItem(
@@ -17,7 +17,7 @@ public sealed class RenameItem
         long size,
         Func<DateTime?>? takenTimeReader,
         DateTime? takenTime)
-        : this(sourcePath, isDirectory, creationTime, lastWriteTime, size, takenTimeReader is not null,
+        : this(sourcePath, isDirectory, creationTime, lastWriteTime, size,
             takenTimeReader is null
                 ? new Lazy<DateTime?>(takenTime)
                 : new Lazy<DateTime?>(takenTimeReader, LazyThreadSafetyMode.ExecutionAndPublication))
@@ -30,7 +30,6 @@ public sealed class RenameItem
         DateTime creationTime,
         DateTime lastWriteTime,
         long size,
-        bool hasReader,
         Lazy<DateTime?> takenTime)
     {
         ArgumentException.ThrowIfNullOrEmpty(sourcePath);
@@ -39,7 +38,6 @@ public sealed class RenameItem
         CreationTime = creationTime;
         LastWriteTime = lastWriteTime;
         Size = size;
-        _hasReader = hasReader;
         _takenTime = takenTime;
     }
 
@@ -75,11 +73,11 @@ public sealed class RenameItem
     public DateTime? TakenTime => _takenTime.Value;
 
     /// <summary>読み取り役がないか、もう読んだ。</summary>
-    public bool IsTakenTimeKnown => !_hasReader || _takenTime.IsValueCreated;
+    public bool IsTakenTimeKnown => _takenTime.IsValueCreated;
 
     public DateTime TakenOrLastWriteTime => TakenTime ?? LastWriteTime;
 
     /// <summary>日時と大きさ、撮影日時はそのままに、別の場所にある同じ項目を作る。</summary>
     public RenameItem WithPath(string newPath) =>
-        new(newPath, IsDirectory, CreationTime, LastWriteTime, Size, _hasReader, _takenTime);
+        new(newPath, IsDirectory, CreationTime, LastWriteTime, Size, _takenTime);
 }
