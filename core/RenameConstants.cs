@@ -12,6 +12,10 @@ public static class RenameConstants
         public const int MaxNameLength = 255;
 
         /// <summary>名前に使えない文字 (制御文字は別に調べる)。</summary>
-        public static readonly char[] InvalidNameChars = ['\\', '/', ':', '*', '?', '"', '<', '>', '|'];
+        private static readonly char[] InvalidNameChars = ['\\', '/', ':', '*', '?', '"', '<', '>', '|'];
+
+        /// <summary>名前に使えない文字か制御文字が入っているか。</summary>
+        internal static bool HasInvalidChars(string name) =>
+            name.Any(c => char.IsControl(c) || InvalidNameChars.Contains(c));
     }
 }

@@ -77,7 +77,7 @@ public sealed class PresetStore
             return "名前が空です。";
         }
 
-        if (name.Any(c => char.IsControl(c) || RenameConstants.PathRules.InvalidNameChars.Contains(c)))
+        if (RenameConstants.PathRules.HasInvalidChars(name))
         {
             return "ファイル名に使えない文字 (\\ / : * ? \" < > |) が入っています。";
         }

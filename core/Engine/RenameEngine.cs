@@ -204,7 +204,7 @@ public sealed class RenameEngine
             {
                 _ when string.Equals(name, item.SourceName, StringComparison.Ordinal) => (RenameItemStatus.Unchanged, null),
                 "" => (RenameItemStatus.InvalidCharacters, "名前が空になります。"),
-                _ when name.Any(c => char.IsControl(c) || RenameConstants.PathRules.InvalidNameChars.Contains(c)) =>
+                _ when RenameConstants.PathRules.HasInvalidChars(name) =>
                     (RenameItemStatus.InvalidCharacters, "名前に使えない文字 (\\ / : * ? \" < > | や制御文字) が入っています。"),
                 _ when name.Length > RenameConstants.PathRules.MaxNameLength => (RenameItemStatus.TooLong,
                     $"名前が {RenameConstants.PathRules.MaxNameLength} 文字を超えています ({name.Length} 文字)。"),
