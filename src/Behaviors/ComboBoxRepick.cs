@@ -78,7 +78,9 @@ public static class ComboBoxRepick
     private static void OnKeyDown(object sender, KeyEventArgs e)
     {
         var box = (ComboBox)sender;
-        if (e.Key != Key.Enter || box.IsDropDownOpen) return;
+        // Enter on the open list closes it and commits the highlighted item, so like the mouse it
+        // is read here, before the close clears the record.
+        if (e.Key != Key.Enter || !box.IsDropDownOpen) return;
 
         var opened = ((DependencyObject)sender).GetValue(SelectedWhenOpenedProperty);
         // Enter counts only when both the selection and the text still match the opening, so
@@ -86,6 +88,11 @@ public static class ComboBoxRepick
         if (opened is null || !Equals(box.SelectedItem, opened) ||
             !string.Equals(box.Text, opened.ToString(), StringComparison.Ordinal))
             return;
+
+        // The highlighted item has the keyboard focus; picking another one changes the selection instead.
+        var container = e.OriginalSource is DependencyObject source
+            ? ItemsControl.ContainerFromElement(box, source) as ComboBoxItem : null;
+        if (container is null || !Equals(box.ItemContainerGenerator.ItemFromContainer(container), opened)) return;
 
         Notify(box, opened);
     }
