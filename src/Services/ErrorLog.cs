@@ -15,7 +15,7 @@ public static class ErrorLog
     private static readonly System.Threading.Lock WriteGate = new();
 
     /// <summary>これより大きくなったログは控えへ移す。</summary>
-    private const long MaxLogBytes = 1L << 20;
+    private const long MaxLogBytes = AppConstants.ErrorLog.MaxBytes;
 
     public static void Write(Exception exception)
     {
@@ -48,7 +48,7 @@ public static class ErrorLog
 
     private static string Entry(Exception exception) =>
         string.Concat(
-            DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
+            DateTime.Now.ToString(AppConstants.ErrorLog.TimestampFormat),
             Environment.NewLine,
             exception.ToString(),
             Environment.NewLine,

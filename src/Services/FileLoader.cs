@@ -105,7 +105,7 @@ public static class FileLoader
     /// </summary>
     private static readonly EnumerationOptions FolderEnumeration = new()
     {
-        AttributesToSkip = FileAttributes.Hidden | FileAttributes.System,
+        AttributesToSkip = AppConstants.Loading.HiddenFromFolder,
         IgnoreInaccessible = false,
     };
 }

@@ -168,5 +168,5 @@ internal static class PhotoDate
     /// <summary>
     /// When more than 20000 paths are cached, the whole cache is cleared.
     /// </summary>
-    private static readonly PathCache<DateTime?> Cache = new(20000);
+    private static readonly PathCache<DateTime?> Cache = new(AppConstants.Loading.MaxCachedPhotoDates);
 }

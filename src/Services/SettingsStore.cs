@@ -7,11 +7,11 @@ using RenameFine.Core.Engine;
 /// <summary>サムネイル?????????????????????????</summary>
 public sealed record RenameSettings
 {
-    public int ThumbnailPixelSize { get; init; } = 64;
+    public int ThumbnailPixelSize { get; init; } = AppConstants.Thumbnails.DefaultPixelSize;
 
-    public bool ShowThumbnails { get; init; } = true;
+    public bool ShowThumbnails { get; init; } = AppConstants.Thumbnails.DefaultVisible;
 
-    public int MaxItems { get; init; } = 5000;
+    public int MaxItems { get; init; } = AppConstants.Loading.DefaultMaxItems;
 
     public WindowPlacement? Window { get; init; }
 

@@ -184,22 +184,22 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public double ThumbnailFrameSize => _settings.ThumbnailPixelSize;
 
     /// <summary>枠の一辺に余白の 12 を足したもの。</summary>
-    public double ThumbnailColumnWidth => _settings.ThumbnailPixelSize + 12;
+    public double ThumbnailColumnWidth => _settings.ThumbnailPixelSize + AppConstants.Columns.ThumbnailPadding;
 
     public bool ShowThumbnails => _settings.ShowThumbnails;
 
     private ThumbnailLoader? RowThumbnails => ShowThumbnails ? _thumbnails : null;
 
-    public static double SortColumnWidth => 124;
+    public static double SortColumnWidth => AppConstants.Columns.SortWidth;
 
-    public static double StatusColumnWidth => 104;
+    public static double StatusColumnWidth => AppConstants.Columns.StatusWidth;
 
     /// <summary>
-    /// A thumbnail size of 64 gives 76 + 124 + 104 + 8 + 20 = 332. Without thumbnails the width is
+    /// A thumbnail size of 64 gives 76 + 124 + 104 + 28 = 332. Without thumbnails the width is
     /// 256.
     /// </summary>
     public double FixedColumnsWidth =>
-        (ShowThumbnails ? ThumbnailColumnWidth : 0) + SortColumnWidth + StatusColumnWidth + 8 + 20;
+        (ShowThumbnails ? ThumbnailColumnWidth : 0) + SortColumnWidth + StatusColumnWidth + AppConstants.Columns.ScrollBarAllowance;
 
     public string SortColumnHeader =>
         ChoiceOptions.LabelOf(ChoiceOptions.SortKeys, DisplayedSortKey);
@@ -1232,7 +1232,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             await Task.Run(() => Parallel.ForEach(
                 items,
-                new ParallelOptions { MaxDegreeOfParallelism = 8, CancellationToken = reading.Token },
+                new ParallelOptions { MaxDegreeOfParallelism = AppConstants.Loading.TakenTimeReaders, CancellationToken = reading.Token },
                 item =>
                 {
                     // The value is discarded. Reading the property in parallel is the work done
@@ -1241,7 +1241,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     var done = Interlocked.Increment(ref read);
                     // Reports come every 50 items, so 120 items report 50 and 100, and the last
                     // partial batch is never reported.
-                    if (done % 50 == 0)
+                    if (done % AppConstants.Loading.TakenTimeProgressStep == 0)
                     {
                         progress.Report(done);
                     }

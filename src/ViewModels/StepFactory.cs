@@ -56,7 +56,7 @@ public static class StepFactory
 		{
 			StepKind.Replace => new ReplaceStepViewModel(),
 			StepKind.Sequence => new SequenceStepViewModel(),
-			StepKind.NewName => new TemplateStepViewModel("新しい名前", "{name}"),
+			StepKind.NewName => new TemplateStepViewModel("新しい名前", AppConstants.Defaults.NewNameTemplate),
 			StepKind.DateTime => new DateStepViewModel(),
 			StepKind.Insert => new InsertTextStepViewModel("文字追加", string.Empty),
 			StepKind.Delete => new DeleteTextStepViewModel(),

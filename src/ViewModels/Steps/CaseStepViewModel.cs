@@ -44,7 +44,7 @@ public sealed class CaseStepViewModel : StepViewModel
 	/// <summary>変換しない語の一覧 (, 区切り)</summary>
 	public string ExceptWords
 	{
-		get => string.Join(',', this._step.ExceptWords);
+		get => string.Join(AppConstants.Input.WordSeparator, this._step.ExceptWords);
 		// Compares against the joined text, so input that differs only in spacing or empty items
 		// still counts as a change, though the stored list may end up the same.
 		set => this.SetStepValue(this.ExceptWords, value ?? string.Empty, this.Replace);
@@ -68,7 +68,7 @@ public sealed class CaseStepViewModel : StepViewModel
 		// The list is rebuilt from scratch; e.g. " a, ,b" becomes ["a", "b"] and empty input
 		// clears it.
 		this._step.ExceptWords.Clear();
-		foreach (var word in text.Split(',',
+		foreach (var word in text.Split(AppConstants.Input.WordSeparator,
 			StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
 		{
 			this._step.ExceptWords.Add(word);

@@ -143,7 +143,7 @@ public sealed class DateStepViewModel : InsertStepViewModel
 
 	/// <summary>区切りの _ があるので、TryWrap の照合や要約と共通にしている</summary>
 	public static string WithSeparator(string date, TextPosition position)
-		=> position == TextPosition.After ? "_" + date : date + "_";
+		=> position == TextPosition.After ? AppConstants.PartSeparator + date : date + AppConstants.PartSeparator;
 
 	/// <summary>
 	/// Any source that is not Taken or Creation falls back to the modified time.
@@ -158,10 +158,10 @@ public sealed class DateStepViewModel : InsertStepViewModel
 	/// <summary>日時の表示形式</summary>
 	public static string PatternOf(DateFormat format) => format switch
 	{
-		DateFormat.Hyphenated => "yyyy-MM-dd",
-		DateFormat.Japanese => "yyyy年M月d日",
-		DateFormat.WithTime => "yyyyMMdd_HHmm",
-		_ => "yyyyMMdd",
+		DateFormat.Hyphenated => AppConstants.DateStep.HyphenatedFormat,
+		DateFormat.Japanese => AppConstants.DateStep.JapaneseFormat,
+		DateFormat.WithTime => AppConstants.DateStep.WithTimeFormat,
+		_ => AppConstants.DateStep.CompactFormat,
 	};
 	#endregion
 }

@@ -272,9 +272,9 @@ public sealed class SequenceStepViewModel : StepViewModel
     private readonly TemplateStep _step;
     private SequenceShape _shape;
     private string _word = string.Empty;
-    private int _digits = 3;
+    private int _digits = AppConstants.SequenceStep.DefaultDigits;
 
-    public SequenceStepViewModel() : this(new TemplateStep(), SequenceShape.NameThenNumber, string.Empty, 3)
+    public SequenceStepViewModel() : this(new TemplateStep(), SequenceShape.NameThenNumber, string.Empty, AppConstants.SequenceStep.DefaultDigits)
     {
     }
 
@@ -302,7 +302,7 @@ public sealed class SequenceStepViewModel : StepViewModel
         ArgumentNullException.ThrowIfNull(step);
         foreach (var shape in Enum.GetValues<SequenceShape>())
         {
-            for (var digits = 1; digits <= 9; digits++)
+            for (var digits = MinDigits; digits <= MaxDigits; digits++)
             {
                 var word = shape == SequenceShape.WordThenNumber
                     ? WordIn(step.Template, step.Style, digits)
@@ -323,7 +323,7 @@ public sealed class SequenceStepViewModel : StepViewModel
                 // Outside the Sorted style the number has no padding, so every digit count gives
                 // the same template and the loop matches at 1. In that case the default of 3 is
                 // kept, so switching back to Sorted does not start at 1 digit.
-                var keep = step.Style == SequenceStyle.Sorted ? digits : 3;
+                var keep = step.Style == SequenceStyle.Sorted ? digits : AppConstants.SequenceStep.DefaultDigits;
                 return new SequenceStepViewModel(step, shape, word, keep);
             }
         }
@@ -339,7 +339,7 @@ public sealed class SequenceStepViewModel : StepViewModel
         // Only an exact ordinal suffix of "_" plus the number variable counts. The rest is
         // unescaped, so it can be compared with the unescaped Word that BuildTemplate escapes
         // again.
-        var number = "_" + BuildNumber(style, digits);
+        var number = AppConstants.PartSeparator + BuildNumber(style, digits);
         if (!template.EndsWith(number, StringComparison.Ordinal))
         {
             return string.Empty;
@@ -415,9 +415,9 @@ public sealed class SequenceStepViewModel : StepViewModel
 
     public IReadOnlyList<EnumOption<SequenceStyle>> StyleOptions => ChoiceOptions.SequenceStyles;
 
-    public static int MinDigits => 1;
+    public static int MinDigits => AppConstants.SequenceStep.MinDigits;
 
-    public static int MaxDigits => 9;
+    public static int MaxDigits => AppConstants.SequenceStep.MaxDigits;
 
     private void SetShapeValue<T>(ref T field, T value,
         [System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
@@ -451,10 +451,10 @@ public sealed class SequenceStepViewModel : StepViewModel
 
         var template = shape switch
         {
-            SequenceShape.NumberThenName => $"{number}_{NameVariable}",
+            SequenceShape.NumberThenName => $"{number}{AppConstants.PartSeparator}{NameVariable}",
             SequenceShape.NumberOnly => number,
-            SequenceShape.WordThenNumber => $"{NameTemplate.Escape(word)}_{number}",
-            _ => $"{NameVariable}_{number}",
+            SequenceShape.WordThenNumber => $"{NameTemplate.Escape(word)}{AppConstants.PartSeparator}{number}",
+            _ => $"{NameVariable}{AppConstants.PartSeparator}{number}",
         };
         return template;
     }
