@@ -600,13 +600,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// 読み直してから、止まったところを案内する。
     /// </summary>
     private async Task ShowFailureAsync(
-        RenameExecutionResult result, int movedCount, string progressFormat)
+        RenameExecutionResult result, int movedCount, string messageFormat)
     {
         await ReloadAsync();
         // When nothing moved, only the error is shown.
         StatusMessage = movedCount == 0
             ? result.Error ?? string.Empty
-            : string.Format(progressFormat, movedCount, result.Error);
+            : string.Format(messageFormat, movedCount, result.Error);
     }
 
     [RelayCommand(CanExecute = nameof(CanUndo))]
