@@ -82,7 +82,7 @@ public static class ComboBoxRepick
         // is read here, before the close clears the record.
         if (e.Key != Key.Enter || !box.IsDropDownOpen) return;
 
-        var opened = ((DependencyObject)sender).GetValue(SelectedWhenOpenedProperty);
+        var opened = box.GetValue(SelectedWhenOpenedProperty);
         // Enter counts only when both the selection and the text still match the opening, so
         // edited text is not taken as the old item.
         if (opened is null || !Equals(box.SelectedItem, opened) ||

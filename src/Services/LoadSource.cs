@@ -75,11 +75,8 @@ public sealed class PathsSource(IReadOnlyList<string> paths) : LoadSource
     {
         ArgumentNullException.ThrowIfNull(moves);
 
-        List<string> relocated = [];
         // A path found in moves is replaced by its new name, and other paths are kept. The order
-        // stays the same.
-        relocated.AddRange(paths.Select(path => moves.TryGetValue(path, out string? next) ? next : path));
-        // A new source is returned, and this one is left unchanged.
-        return new PathsSource(relocated);
+        // stays the same. A new source is returned, and this one is left unchanged.
+        return new PathsSource([.. paths.Select(path => moves.TryGetValue(path, out string? next) ? next : path)]);
     }
 }

@@ -362,10 +362,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
 
-        var remaining = new List<string>();
-        remaining.AddRange(_files.Concat(_directories).Select(item => item.SourcePath));
         // The source becomes the remaining paths, so a reload does not bring removed items back.
-        Source = new PathsSource(remaining);
+        Source = new PathsSource([.. _files.Concat(_directories).Select(item => item.SourcePath)]);
 
         UpdatePreview();
 
@@ -709,11 +707,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         else if (moves.Count > 0)
         {
             // 一覧にない項目が動いたときは、動いた先を読み込み元にする。
-            var remaining = new List<string>();
             // Reached when neither list held a moved item. The moved-to paths become the source so
             // a reload finds them.
-            remaining.AddRange(moves.Values);
-            Source = new PathsSource(remaining);
+            Source = new PathsSource([.. moves.Values]);
 
             // The kind follows the first journal entry. Preview stays suspended because callers
             // refresh afterwards.
@@ -747,9 +743,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     private IReadOnlyList<StepCheck> StepChecks()
     {
-        var checks = new List<StepCheck>();
-        checks.AddRange(Steps.Select(step => new StepCheck(step, step.IsEnabled)));
-        return [.. checks];
+        return [.. Steps.Select(step => new StepCheck(step, step.IsEnabled))];
     }
 
     private void RestoreSteps(IReadOnlyList<StepCheck> checks)
@@ -922,11 +916,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         try
         {
-            var list = new List<RenameStep>();
-            list.AddRange(Steps.Select(step => step.Step));
             // The ticks come in separately because after execution the steps themselves are
             // already unticked.
-            _folderMemory.Save(FolderPath, [.. list], enabled);
+            _folderMemory.Save(FolderPath, [.. Steps.Select(step => step.Step)], enabled);
         }
         catch (Exception exception) when (FileSystemFailure.Is(exception))
         {
@@ -1317,9 +1309,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     private RenamePlan BuildPlan()
     {
-        var list = new List<RenameStep>();
-        list.AddRange(Steps.Select(step => step.Step));
-        return _engine.Build(Targets, [.. list]);
+        return _engine.Build(Targets, [.. Steps.Select(step => step.Step)]);
     }
 
     /// <summary>実行したステップのチェックを外して、続けて二度かからないようにする。</summary>

@@ -449,14 +449,13 @@ public sealed class SequenceStepViewModel : StepViewModel
             shape = SequenceShape.NumberOnly;
         }
 
-        var template = shape switch
+        return shape switch
         {
             SequenceShape.NumberThenName => $"{number}{AppConstants.PartSeparator}{NameVariable}",
             SequenceShape.NumberOnly => number,
             SequenceShape.WordThenNumber => $"{NameTemplate.Escape(word)}{AppConstants.PartSeparator}{number}",
             _ => $"{NameVariable}{AppConstants.PartSeparator}{number}",
         };
-        return template;
     }
 
     /// <summary>
