@@ -1,7 +1,5 @@
 namespace RenameFine.App.Services;
 
-using RenameFine.App.ViewModels;
-using RenameFine.Core.Engine;
 using RenameFine.Core.Model;
 using System.Collections.Generic;
 using System.IO;

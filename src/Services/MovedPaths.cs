@@ -1,7 +1,6 @@
 namespace RenameFine.App.Services;
 
 using RenameFine.Core;
-using RenameFine.Core.Naming;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

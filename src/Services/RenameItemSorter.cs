@@ -1,6 +1,5 @@
 namespace RenameFine.App.Services;
 
-using RenameFine.App.Services;
 using RenameFine.App.ViewModels;
 using RenameFine.Core;
 using RenameFine.Core.Model;

@@ -1,6 +1,5 @@
 namespace RenameFine.App.Services;
 
-using RenameFine.App.Services;
 using RenameFine.Core;
 using RenameFine.Core.Engine;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using RenameFine.Core.Naming;
 using RenameFine.Core.Steps;
 
 namespace RenameFine.App.ViewModels.Steps;
