@@ -71,8 +71,8 @@ public sealed class SettingsStore
     public void Save(RenameSettings settings)
     {
         ArgumentNullException.ThrowIfNull(settings);
-        // The stored values are clamped. With only copies the record, so the caller's settings are
-        // not changed.
+        // The stored values are clamped. Clamped copies the record with `with`, so the caller's
+        // settings are not changed.
         JsonFile.Write(_filePath, settings.Clamped());
     }
 }
